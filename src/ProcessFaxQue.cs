@@ -1008,8 +1008,8 @@ class ProcessFaxQue
 
                         FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                         files[i].FileData = new byte[fs.Length];
-                        // Every file gets index 1, including in a batch.
-                        files[i].FileIndex = 1;
+                        // Each file's index is its position in the job, counted from 1.
+                        files[i].FileIndex = i + 1;
                         files[i].FileTypeId = GetFileType(fileName);
                         fs.Read(files[i].FileData, 0, (int)fs.Length);
                         fs.Close();
