@@ -370,9 +370,9 @@ class ProcessFaxQue
             if (GlobalVariables.FaxServiceName == "1")
             {
                 JOBID = "";
-                strFaxAddMsg += "\r\n" + SendFax(BatchID, DocumentName, RecipientsName, FaxNumber, Body, out JOBID);
-                // SendFax reports failure only through an empty JOBID, since its return value is
-                // log text.
+                SendFax(BatchID, DocumentName, RecipientsName, FaxNumber, Body, out JOBID);
+                // SendFax writes its own lines to the log and reports failure only through an empty
+                // JOBID.
                 if (JOBID != "")
                 {
                     strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
@@ -439,7 +439,7 @@ class ProcessFaxQue
             if (GlobalVariables.FaxServiceName == "1")
             {
                 JOBID = "";
-                strFaxAddMsg += "\r\n" + SendFax(BatchID, DocumentName, RecipientsName, FaxNumber, Body, out JOBID);
+                SendFax(BatchID, DocumentName, RecipientsName, FaxNumber, Body, out JOBID);
                 if (JOBID != "")
                 {
                     strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
@@ -494,7 +494,7 @@ class ProcessFaxQue
     {
         if (GlobalVariables.FaxServiceName == "1")
         {
-            strFaxAddMsg += "\r\n" + GetConcordFaxStatus(JobID, BatchID);
+            GetConcordFaxStatus(JobID, BatchID);
         }
         else
         {
@@ -561,7 +561,7 @@ class ProcessFaxQue
             {
                 // For Concord this sends another cancel request, which sets status 4 again on
                 // success. The row is never marked deleted, so it is polled again on every run.
-                strFaxAddMsg += "\r\n" + CancelConcordFax(JOBID, BatchID);
+                CancelConcordFax(JOBID, BatchID);
             }
             else
             {
@@ -628,7 +628,7 @@ class ProcessFaxQue
         {
             if (GlobalVariables.FaxServiceName == "1")
             {
-                strFaxAddMsg += "\r\n" + CancelConcordFax(JOBID, BatchID);
+                CancelConcordFax(JOBID, BatchID);
             }
             else
             {
@@ -1270,17 +1270,17 @@ class ProcessFaxQue
                             strFaxAddMsg += "\r\n" + "MessageID - " + mid + "Already Exist.";
                             // A duplicate is removed from the service without downloading it
                             // again, so it stops coming back in the list.
-                            strFaxAddMsg += "\r\n" + this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
+                            this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
                             strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                         }
                         else
                         {
                             // Each item is fetched and removed on its own. Splitting on commas
                             // gives a one-element array unless the id holds a comma.
-                            strFaxAddMsg += "\r\n" + this.GetInboundItemsByIDFromConCord(mid.Split(','));
+                            this.GetInboundItemsByIDFromConCord(mid.Split(','));
                             // Removal runs even when the download failed, so such a fax is lost
                             // from the service without a local copy.
-                            strFaxAddMsg += "\r\n" + this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
+                            this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
                         }
                     }
                     catch { }

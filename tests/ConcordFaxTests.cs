@@ -36,8 +36,9 @@ public class ConcordFaxTests : FaxTest
         AddPendingRow(2, "r2.pdf", "5551234567", "refill 2", Now(0));
         AddPendingRow(3, "r3.tif", "555-999-0000", "refill 3", Now(0));
 
-        new ProcessFaxQue().SendFaxFromQ();
+        string log = new ProcessFaxQue().SendFaxFromQ();
 
+        Assert.Equal(2, Count(log, "Sent to Concord Fax API successfully."));
         string group = Row(1)["jobid"].ToString();
         Assert.Equal(group, Row(2)["jobid"]);
         Assert.Equal(new[] { "2", "2", "2" }, new[] { Row(1)["status"], Row(2)["status"], Row(3)["status"] });
