@@ -104,6 +104,8 @@ namespace FAXCOMEXLib
                 Directory.CreateDirectory(dir);
                 for (int i = 0; i < bodies.Length; i++)
                     File.Copy(bodies[i], Path.Combine(dir, (i + 1) + Path.GetExtension(bodies[i])));
+                // job.txt: recipient name, fax number, subject, note, submission time and schedule
+                // time; the fax line adds the transmission end.
                 File.WriteAllLines(Path.Combine(dir, "job.txt"), new string[] { recipient.Name, recipient.FaxNumber, Subject, Note, submitted.ToString("o"), scheduled.ToString("o") });
                 ids.Add(id);
             }

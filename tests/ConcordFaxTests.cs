@@ -16,13 +16,6 @@ public class ConcordFaxTests : FaxTest
         return Path.Combine(Root, "standins", "Concord", folder);
     }
 
-    string[] JobFiles(string jobid)
-    {
-        string[] names = Array.ConvertAll(Directory.GetFiles(Path.Combine(Concord("SentJobs"), jobid)), Path.GetFileName);
-        Array.Sort(names);
-        return names;
-    }
-
     void AddInboundFax(string fileName)
     {
         Directory.CreateDirectory(Concord("Inbox"));
@@ -42,8 +35,8 @@ public class ConcordFaxTests : FaxTest
         string group = Row(1)["jobid"].ToString();
         Assert.Equal(group, Row(2)["jobid"]);
         Assert.Equal(new[] { "2", "2", "2" }, new[] { Row(1)["status"], Row(2)["status"], Row(3)["status"] });
-        Assert.Equal(new[] { "1.101", "2.101" }, JobFiles(group));
-        Assert.Equal(new[] { "1.1" }, JobFiles(Row(3)["jobid"].ToString()));
+        Assert.Equal(new[] { "1.101", "2.101" }, FileNames(Path.Combine(Concord("SentJobs"), group)));
+        Assert.Equal(new[] { "1.1" }, FileNames(Path.Combine(Concord("SentJobs"), Row(3)["jobid"].ToString())));
         Assert.Equal("refill 2", File.ReadAllText(Path.Combine(Concord("SentJobs"), group, "2.101")));
     }
 

@@ -78,6 +78,13 @@ public abstract class FaxTest : IDisposable
         return DB.GetData("select jobid, status, IsDelted, FaxStatus, ScheduleTime || '' as ScheduleTime, UpdatedDate || '' as UpdatedDate from Rx_FaxSentDetails where BatchID=@p0", batchID).Rows[0];
     }
 
+    protected static string[] FileNames(string folder)
+    {
+        string[] names = Array.ConvertAll(Directory.GetFiles(folder), Path.GetFileName);
+        Array.Sort(names);
+        return names;
+    }
+
     protected static int Count(string text, string part)
     {
         return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;

@@ -13,13 +13,6 @@ public class WindowsFaxTests : FaxTest
 {
     public WindowsFaxTests() : base("0") { }
 
-    string[] JobFiles(string folder, string jobid)
-    {
-        string[] names = Array.ConvertAll(Directory.GetFiles(Path.Combine(FaxFolder(folder), jobid)), Path.GetFileName);
-        Array.Sort(names);
-        return names;
-    }
-
     string FaxFolder(string folder)
     {
         return Path.Combine(Root, "standins", "WindowsFax", folder);
@@ -45,8 +38,8 @@ public class WindowsFaxTests : FaxTest
         Assert.Equal(group, Row(2)["jobid"]);
         Assert.NotEqual(group, single);
         Assert.Equal(new[] { "2", "2", "2" }, new[] { Row(1)["status"], Row(2)["status"], Row(3)["status"] });
-        Assert.Equal(new[] { "1.pdf", "2.pdf", "job.txt" }, JobFiles("OutgoingQueue", group));
-        Assert.Equal(new[] { "1.tif", "job.txt" }, JobFiles("OutgoingQueue", single));
+        Assert.Equal(new[] { "1.pdf", "2.pdf", "job.txt" }, FileNames(Path.Combine(FaxFolder("OutgoingQueue"), group)));
+        Assert.Equal(new[] { "1.tif", "job.txt" }, FileNames(Path.Combine(FaxFolder("OutgoingQueue"), single)));
         DataTable log = DB.GetData("select Description from Rx_DailyActivityLog");
         Assert.Equal("Total Fax : 2 has been added to FaxQ Successfully.", log.Rows[0][0]);
         Assert.Equal("Total Fax : 0 has been added to FaxQ Failed.", log.Rows[1][0]);
