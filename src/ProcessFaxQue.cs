@@ -320,8 +320,8 @@ class ProcessFaxQue
                 {
                     try
                     {
-                        // Status 4 is set after a Concord cancel succeeds. Here the row is marked
-                        // deleted, or deleted from the Windows server.
+                        // Status 4 asks for removal. The job is cancelled on Concord, or deleted
+                        // from the Windows server, and the row is marked deleted.
                         if (dr["status"].ToString().Trim() == "4")
                         {
                             DeleteFaxDocFromQueue(dr["jobid"].ToString(), dr["BatchID"].ToString(), "cancel");
@@ -559,8 +559,7 @@ class ProcessFaxQue
         {
             if (GlobalVariables.FaxServiceName == "1")
             {
-                // For Concord this sends another cancel request, which sets status 4 again on
-                // success. The row is never marked deleted, so it is polled again on every run.
+                // For Concord a successful cancel also marks the row deleted.
                 CancelConcordFax(JOBID, BatchID);
             }
             else
@@ -701,7 +700,7 @@ class ProcessFaxQue
                 return strFaxAddMsg;
             }
 
-            // The Concord path ignores TotalReceived and IsDelete, and it always removes retrieved
+            // The Concord path ignores TotalReceived and IsDelete, and it always removes stored
             // items from the service.
             if (GlobalVariables.FaxServiceName == "1") // 1 CONCORD FAX
             {
@@ -791,14 +790,15 @@ class ProcessFaxQue
                     strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                     if (IsDelete)
                         MyFax.Delete();
-                    // MoveNext runs only on success. After an exception the iterator stays on the
-                    // same message, and the next pass retries it.
                     itfax.MoveNext();
                 }
                 catch (Exception ex1)
                 {
                     strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                     strFaxAddMsg += "\r\n" + "Error in MessageID - " + MessageID + "    " + ex1.Message;
+                    // A failed message stays in the archive for the next pass, and this pass goes
+                    // on with the rest.
+                    itfax.MoveNext();
                 }
             }
             DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('" + ClsGeneral.FaxServiceLog + "','Receiving Fax From Inbox')");
@@ -863,8 +863,10 @@ class ProcessFaxQue
             }
             else
             {
-                // A new server object is created on every call, and the earlier connection is not
-                // disconnected.
+                // A new server object is created on every call. The earlier one is disconnected
+                // first, and the server's refusal when it never connected is ignored.
+                if (objFaxServer != null)
+                    try { objFaxServer.Disconnect(); } catch { }
                 objFaxServer = new FaxServerClass();
                 if (faxMachine == "")
                 {
@@ -997,12 +999,13 @@ class ProcessFaxQue
                 //initialize FaxJobFile array
                 for (int i = 0; i < fileArray.Length; i++)
                 {
-                    // A file that cannot be read or typed is skipped silently. Its slot is still
-                    // sent, with no data, and the service may reject it.
+                    // A file that cannot be read or typed stops the send. JOBID stays empty, so
+                    // the rows stay pending for the next pass.
                     try
                     {
                         files[i] = new CyraTra.ConcordOutboundFax.FaxJobFile();
                         string fileName = fileArray[i];
+                        files[i].FileTypeId = GetFileType(fileName);
 
                         //get byte data
 
@@ -1010,12 +1013,13 @@ class ProcessFaxQue
                         files[i].FileData = new byte[fs.Length];
                         // Each file's index is its position in the job, counted from 1.
                         files[i].FileIndex = i + 1;
-                        files[i].FileTypeId = GetFileType(fileName);
                         fs.Read(files[i].FileData, 0, (int)fs.Length);
                         fs.Close();
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        strFaxAddMsg += "\r\n" + "Error while reading file " + fileArray[i] + " : " + ex.Message;
+                        return strFaxAddMsg;
                     }
                 }
                 CyraTra.ConcordOutboundFax.FaxJobId[] myj = null;
@@ -1175,8 +1179,8 @@ class ProcessFaxQue
         }
     }//To get Dilevery status of fax from Concord API
     /// <summary>
-    /// Asks Concord to cancel a job. Success sets status 4, which the next poll sends to
-    /// DeleteFaxDocFromQueue. Failure sets 3.
+    /// Asks Concord to cancel a job. Success sets status 4 and marks the row deleted, so no poll
+    /// cancels it again. Failure sets 3.
     /// </summary>
     public string CancelConcordFax(string jobId, string BatchID)
     {
@@ -1193,6 +1197,7 @@ class ProcessFaxQue
                     strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                     strFaxAddMsg += "\r\n" + "Fax with BatchID - " + BatchID + " and JobID - " + jobId + " has Cancelled Successfully. ";
                     DB.GetData("update Rx_FaxSentDetails set status=4,FaxStatus='Fax Cancelled Successfully.' where BatchID='" + BatchID + "'");
+                    DB.GetData("update Rx_FaxSentDetails set IsDelted=1 where BatchID=@p0", BatchID);
                 }
                 else
                 {
@@ -1214,8 +1219,8 @@ class ProcessFaxQue
 
     /// <summary>
     /// Lists Concord inbound faxes received in roughly the last two days, up to 50 per call. Each
-    /// new item is downloaded and stored. Every listed item is removed from the service, including
-    /// ones already stored.
+    /// new item is downloaded and stored. Every stored item is removed from the service, including
+    /// ones stored before.
     /// </summary>
     public string GetInboundItemListFromConCord()
     {
@@ -1278,9 +1283,10 @@ class ProcessFaxQue
                             // Each item is fetched and removed on its own. Splitting on commas
                             // gives a one-element array unless the id holds a comma.
                             this.GetInboundItemsByIDFromConCord(mid.Split(','));
-                            // Removal runs even when the download failed, so such a fax is lost
-                            // from the service without a local copy.
-                            this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
+                            // Removal runs only once the fax is stored, so one whose download or
+                            // write failed stays on the service for the next pass.
+                            if (DB.GetData("select * from Rx_FaxReceived where MessageID=@p0", mid).Rows.Count > 0)
+                                this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
                         }
                     }
                     catch { }

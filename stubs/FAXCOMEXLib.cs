@@ -39,6 +39,16 @@ namespace FAXCOMEXLib
                 }
             }
         }
+
+        /// <summary>
+        /// Ends the connection. A server that is not connected refuses it.
+        /// </summary>
+        public void Disconnect()
+        {
+            if (ServerName == null)
+                throw new InvalidOperationException("The fax server is not connected.");
+            ServerName = null;
+        }
     }
 
     public class FaxServerClass : FaxServer { }

@@ -41,14 +41,22 @@ public class ConcordFaxTests : FaxTest
     }
 
     [Fact]
-    public void SendMarksRowsTheServiceRefusesFailed()
+    public void SendKeepsRowsWithUnreadableFilesPendingAndFailsRefusedOnes()
     {
         AddPendingRow(1, "missing.pdf", "5551112222", null, Now(0));
 
+        string log = new ProcessFaxQue().SendFaxFromQ();
+
+        Assert.Contains("Error while reading file", log);
+        Assert.Equal(DBNull.Value, Row(1)["status"]);
+        Assert.False(Directory.Exists(Concord("SentJobs")));
+
+        File.WriteAllText(Path.Combine(RxPath, "FAX", "missing.pdf"), "refill 1");
+        GlobalVariables.ConcordPassword = "";
         new ProcessFaxQue().SendFaxFromQ();
 
         Assert.Equal("3", Row(1)["status"]);
-        Assert.Equal("2 - A fax file has no data.", Row(1)["FaxStatus"]);
+        Assert.Equal("1 - Invalid user id or password.", Row(1)["FaxStatus"]);
         Assert.Equal(DBNull.Value, Row(1)["jobid"]);
     }
 
@@ -86,13 +94,13 @@ public class ConcordFaxTests : FaxTest
         new ProcessFaxQue().GetFaxStatusFromQ();
 
         Assert.Equal("4", Row(1)["status"]);
+        Assert.Equal("1", Row(1)["IsDelted"].ToString());
         Assert.False(Directory.Exists(Path.Combine(Concord("SentJobs"), stale)));
         Assert.Equal("3", Row(2)["status"]);
 
         new ProcessFaxQue().GetFaxStatusFromQ();
 
-        Assert.Equal("3", Row(1)["status"]);
-        Assert.StartsWith("Cancelled Failed", Row(1)["FaxStatus"].ToString());
+        Assert.Equal("Fax Cancelled Successfully.", Row(1)["FaxStatus"]);
     }
 
     [Fact]
@@ -100,14 +108,18 @@ public class ConcordFaxTests : FaxTest
     {
         AddInboundFax("m1.pdf");
         AddInboundFax("m2.tif");
+        AddInboundFax("m3.pdf");
+        Directory.CreateDirectory(Path.Combine(RxPath, "FAX", "IncomingFax", "m3.pdf"));
 
-        new ProcessFaxQue().GetIncomingFax(10, false);
+        string log = new ProcessFaxQue().GetIncomingFax(10, false);
 
         DataTable received = DB.GetData("select MessageID, FileName from Rx_FaxReceived order by MessageID");
         Assert.Equal(new object[] { "m1.pdf", "m2.jpg" }, new[] { received.Rows[0]["FileName"], received.Rows[1]["FileName"] });
         Assert.Equal("fax m2.tif", File.ReadAllText(Path.Combine(RxPath, "FAX", "IncomingFax", "m2.jpg")));
         Assert.True(File.Exists(Path.Combine(RxPath, "FAX", "IncomingFax", "m1.pdf")));
-        Assert.Empty(Directory.GetFiles(Concord("Inbox")));
+        Assert.Contains("Error while writing file", log);
+        Assert.Equal(2, received.Rows.Count);
+        Assert.Equal(new[] { "m3.pdf" }, FileNames(Concord("Inbox")));
     }
 
     [Fact]

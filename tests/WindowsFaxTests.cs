@@ -106,6 +106,8 @@ public class WindowsFaxTests : FaxTest
     {
         AddIncomingFax("in1");
         AddIncomingFax("in2");
+        File.WriteAllText(Path.Combine(FaxFolder("IncomingArchive"), "damaged.tif"), "not a tiff");
+        File.SetLastWriteTime(Path.Combine(FaxFolder("IncomingArchive"), "damaged.tif"), DateTime.Now.AddMinutes(-1));
 
         new ProcessFaxQue().GetIncomingFax(10, true);
 
@@ -114,7 +116,7 @@ public class WindowsFaxTests : FaxTest
         Assert.Equal("1", received.Rows[0]["NoOfPages"]);
         Assert.True(File.Exists(Path.Combine(RxPath, "FAX", "IncomingFax", received.Rows[1]["FileName"].ToString())));
         Assert.Equal(2, Directory.GetFiles(Path.Combine(RxPath, "FAX", "IncomingFax")).Length);
-        Assert.Empty(Directory.GetFiles(FaxFolder("IncomingArchive")));
+        Assert.Equal(new[] { "damaged.tif" }, FileNames(FaxFolder("IncomingArchive")));
     }
 
     [Fact]
