@@ -74,7 +74,7 @@ class ProcessFaxQue
             {
                 if (GlobalVariables.FaxServiceName != "1")
                 {
-                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].ToString().Trim();
+                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].Trim();
                     if (SentFax == "0")//0- Fax Sent Not Allow, 1- Fax Sent Allowed.
                         return "Fax Sent Not Allowed in Config.Since 2 fax line used in pharmacy";
                 }
@@ -302,7 +302,7 @@ class ProcessFaxQue
                 // "1". The two therefore differ for other service values.
                 if (GlobalVariables.FaxServiceName == "0")
                 {
-                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].ToString().Trim();
+                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].Trim();
                     if (SentFax == "0")//0- Fax Sent Not Allow, 1- Fax Sent Allowed.
                         return "Fax Sent Not Allowed in Config.Since 2 fax line used in pharmacy";
                 }
@@ -502,7 +502,7 @@ class ProcessFaxQue
                 return;
             try
             {
-                string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].ToString().Trim();
+                string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].Trim();
                 if (SentFax == "0")//0- Fax Sent Not Allow, 1- Fax Sent Allowed.
                     return;
             }
@@ -512,7 +512,7 @@ class ProcessFaxQue
             {
                 // Finding the message in the outgoing archive is taken as proof of delivery, so
                 // the row becomes status 1 with the server's timestamps.
-                FaxOutgoingMessage FoutMsg = (FaxOutgoingMessage)objFaxServer.Folders.OutgoingArchive.GetMessage(JobID);
+                FaxOutgoingMessage FoutMsg = objFaxServer.Folders.OutgoingArchive.GetMessage(JobID);
                 strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                 strFaxAddMsg += "\r\n" + "Fax sent To Prescriber - " + FoutMsg.Recipient.Name + " at Fax# " + FoutMsg.Recipient.FaxNumber + " successfully. at Time - " + FoutMsg.TransmissionEnd;
 
@@ -531,8 +531,7 @@ class ProcessFaxQue
                     // 2 with a refreshed ScheduleTime.
                     FaxOutgoingQueue objFaxQueue = objFaxServer.Folders.OutgoingQueue;
 
-                    object D1 = objFaxQueue.GetJob(JobID);
-                    FaxOutgoingJob fjob = (FaxOutgoingJob)D1;
+                    objFaxQueue.GetJob(JobID);
                     string FaxStatus = "";
                     DB.GetData("Update Rx_FaxSentDetails set status='2',FaxStatus='" + FaxStatus + "',ScheduleTime=getdate() where BatchID='" + BatchID + "'");
                 }
@@ -566,7 +565,7 @@ class ProcessFaxQue
             {
                 try
                 {
-                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].ToString().Trim();
+                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].Trim();
                     if (SentFax == "0")//0- Fax Sent Not Allow, 1- Fax Sent Allowed.
                         return;
                 }
@@ -600,7 +599,7 @@ class ProcessFaxQue
                     // archive and deleted from there.
                     try
                     {
-                        FaxOutgoingMessage FoutMsg = (FaxOutgoingMessage)objFaxServer.Folders.OutgoingArchive.GetMessage(JOBID);
+                        FaxOutgoingMessage FoutMsg = objFaxServer.Folders.OutgoingArchive.GetMessage(JOBID);
                         FoutMsg.Refresh();
                         if (JobType.ToLower() == "cancel")
                         {
@@ -633,7 +632,7 @@ class ProcessFaxQue
             {
                 try
                 {
-                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].ToString().Trim();
+                    string SentFax = System.Configuration.ConfigurationSettings.AppSettings["FaxSent"].Trim();
                     if (SentFax == "0")//0- Fax Sent Not Allow, 1- Fax Sent Allowed.
                         return;
                 }
@@ -662,7 +661,7 @@ class ProcessFaxQue
                 {
                     try
                     {
-                        FaxOutgoingMessage FoutMsg = (FaxOutgoingMessage)objFaxServer.Folders.OutgoingArchive.GetMessage(JOBID);
+                        FaxOutgoingMessage FoutMsg = objFaxServer.Folders.OutgoingArchive.GetMessage(JOBID);
                         FoutMsg.Refresh();
                         if (JobType.ToLower() == "cancel")
                         {
@@ -739,7 +738,7 @@ class ProcessFaxQue
                     PageSize = "";
                     fileName = "";
 
-                    MyFax = (FaxIncomingMessage)itfax.Message;
+                    MyFax = itfax.Message;
                     if (MyFax.Id != null)
                         MessageID = MyFax.Id;
                     // A message with no id is skipped without MoveNext, so the following passes
@@ -747,20 +746,16 @@ class ProcessFaxQue
                     if (MessageID.Trim() == "")
                         continue;
                     if (MyFax.CallerId != null)
-                        CallerId = MyFax.CallerId.ToString().Trim();
+                        CallerId = MyFax.CallerId.Trim();
                     if (MyFax.CSID != null)
-                        CSID = MyFax.CSID.ToString().Trim();
+                        CSID = MyFax.CSID.Trim();
                     if (MyFax.SenderName != null)
-                        SenderName = MyFax.SenderName.ToString().Trim();
+                        SenderName = MyFax.SenderName.Trim();
                     if (MyFax.SenderFaxNumber != null)
-                        SenderFaxNumber = MyFax.SenderFaxNumber.ToString().Trim();
+                        SenderFaxNumber = MyFax.SenderFaxNumber.Trim();
                     if (MyFax.Subject != null)
-                        Subject = MyFax.Subject.ToString().Trim();
-                    long lPgs;
-                    lPgs = MyFax.Pages;
+                        Subject = MyFax.Subject.Trim();
                     NoOfPages = MyFax.Pages.ToString().Trim();
-                    long lSize;
-                    lSize = MyFax.Size;
                     PageSize = MyFax.Size.ToString().Trim();
 
                     DataTable dt = DB.GetData("select * from Rx_FaxReceived where MessageID='" + SqlText(MessageID) + "'");
@@ -988,11 +983,9 @@ class ProcessFaxQue
                 recips[0].RecipTitle = Body;
                 recips[0].RecipSecureCSID = string.Empty;
 
-                string attachments = FaxDocument;
-
                 //split attachments into array
 
-                string[] fileArray = attachments.Split(';');
+                string[] fileArray = FaxDocument.Split(';');
                 // One FaxJobFile per path. Splitting a single path gives a one-element array.
                 CyraTra.ConcordOutboundFax.FaxJobFile[] files = new CyraTra.ConcordOutboundFax.FaxJobFile[fileArray.Length];
 
@@ -1263,7 +1256,6 @@ class ProcessFaxQue
                     return strFaxAddMsg += "\r\nNo documents available for retrieval";
                 }
 
-                string[] ids = response.InboundItemIDs;
                 foreach (string mid in response.InboundItemIDs)
                 {
                     try
