@@ -118,8 +118,8 @@ class ProcessFaxQue
                 string BatchID = "";
                 string Batch = "";
                 string RxFileName = "";
-                string RefillFileNames;
-                RefillFileNames = FaxRefillRequestPath + "\\FAX\\";
+                string RefillFolder;
+                RefillFolder = FaxRefillRequestPath + "\\FAX\\";
 
                 int Success = 0, Failed = 0;
 
@@ -145,7 +145,7 @@ class ProcessFaxQue
                             {
                                 if (dr[0]["PrFax"].ToString().Trim() != "")
                                 {
-                                    if (AddFaxToSystemQ(dr[0]["BatchID"].ToString().Trim(), dr[0]["Batch"].ToString().Trim(), dr[0]["PrFax"].ToString().Trim(), dr[0]["PrName"].ToString().Trim(), RefillFileNames + dr[0]["File"].ToString().Trim(), false))
+                                    if (AddFaxToSystemQ(dr[0]["BatchID"].ToString().Trim(), dr[0]["Batch"].ToString().Trim(), dr[0]["PrFax"].ToString().Trim(), dr[0]["PrName"].ToString().Trim(), RefillFolder + dr[0]["File"].ToString().Trim(), false))
                                         Success++;
                                     else
                                         Failed++;
@@ -172,7 +172,7 @@ class ProcessFaxQue
                                         // separator is cut below.
                                         BatchID = BatchID + dtr["BatchID"].ToString().Trim() + ",";
                                         Batch = Batch + dtr["Batch"].ToString().Trim() + ",";
-                                        RxFileName = RxFileName + RefillFileNames + dtr["File"].ToString().Trim() + ";";
+                                        RxFileName = RxFileName + RefillFolder + dtr["File"].ToString().Trim() + ";";
 
 
                                         // Removing rows inside the foreach is allowed because it
@@ -359,9 +359,8 @@ class ProcessFaxQue
     }//To get Delivery Status of fax from FaxWS Server.
 
     /// <summary>
-    /// Submits a single document. Body is a file path for the Windows server. For Concord,
-    /// DocumentName and Body are passed to SendFax in positions where they act as the recipient
-    /// title and the attachment list.
+    /// Submits a single document. Body is a file path. For Concord, SendFax sends DocumentName as
+    /// the recipient title and Body as the attachment list.
     /// </summary>
     public bool Send(string BatchID, string Batch, string Body, string DocumentName, string FaxNumber, string RecipientsName, string ScheduleTime, out string JOBID)
     {
@@ -383,7 +382,7 @@ class ProcessFaxQue
             }
 
             objFaxDocument = new FaxDocumentClass();
-            object JOBID1 = null;
+            object JobIDs = null;
             objFaxDocument.Body = Body;
 
             objFaxDocument.DocumentName = DocumentName;
@@ -408,13 +407,13 @@ class ProcessFaxQue
             // to its rows.
             objFaxDocument.Note = BatchID;
 
-            JOBID1 = objFaxDocument.Submit(faxMachine);
+            JobIDs = objFaxDocument.Submit(faxMachine);
             strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
             strFaxAddMsg += "\r\n Rx# " + Batch + " and BatchID - " + BatchID + "\r\n\r\n Sent to fax machine  - " + faxMachine + "  successfully.";
             strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
             // Submit returns an array of job ids, one per recipient. With one recipient, the first
             // id is the job.
-            object[] JOB = (object[])JOBID1;
+            object[] JOB = (object[])JobIDs;
             JOBID = JOB[0].ToString();
             return true;
         }
@@ -450,7 +449,7 @@ class ProcessFaxQue
             }
 
             objFaxDocument = new FaxDocumentClass();
-            object JOBID1 = null;
+            object JobIDs = null;
             // Each path becomes its own document body within the same fax.
             objFaxDocument.Bodies = Body.Split(';');
             objFaxDocument.DocumentName = DocumentName;
@@ -470,10 +469,10 @@ class ProcessFaxQue
             objFaxDocument.Note = BatchID;
 
             // Submit2 returns the job ids through the ref argument, not as a return value.
-            objFaxDocument.Submit2(faxMachine, ref JOBID1);
+            objFaxDocument.Submit2(faxMachine, ref JobIDs);
             strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
             strFaxAddMsg += "\r\n Rx# " + Batch + " and BatchID - " + BatchID + "\r\n\r\n Sent to fax machine  - " + faxMachine + "  successfully.";
-            object[] JOB = (object[])JOBID1;
+            object[] JOB = (object[])JobIDs;
             JOBID = JOB[0].ToString();
             return true;
         }
@@ -960,7 +959,7 @@ class ProcessFaxQue
 
     //******************** Concord Fax API******************//
 
-    public string SendFax(string BatchID, string Body, string RecipName, string FaxNo, string FaxDocument, out string JOBID)
+    public string SendFax(string BatchID, string DocumentName, string RecipName, string FaxNo, string FaxDocument, out string JOBID)
     {
         JOBID = "";
         if (FaxNo.Replace("-", "").Trim() == "")
@@ -980,7 +979,7 @@ class ProcessFaxQue
                 recips[0].RecipName = RecipName;
                 recips[0].RecipFaxNumber = FaxNo.Replace("-", "").Trim();
                 recips[0].RecipCompany = string.Empty;
-                recips[0].RecipTitle = Body;
+                recips[0].RecipTitle = DocumentName;
                 recips[0].RecipSecureCSID = string.Empty;
 
                 //split attachments into array
@@ -1015,20 +1014,20 @@ class ProcessFaxQue
                         return strFaxAddMsg;
                     }
                 }
-                CyraTra.ConcordOutboundFax.FaxJobId[] myj = null;
-                long etfp = 0;
+                CyraTra.ConcordOutboundFax.FaxJobId[] jobIds = null;
+                long timeToFreePort = 0;
                 CyraTra.ConcordOutboundFax.WSError retError = null;
                 try
                 {
-                    if (proxy.SendFax(userId, password, recips, files, out myj, out etfp, out retError))
+                    if (proxy.SendFax(userId, password, recips, files, out jobIds, out timeToFreePort, out retError))
                     {
                         // With one recipient, a single job id comes back. The loop keeps the last
                         // id.
-                        foreach (CyraTra.ConcordOutboundFax.FaxJobId jid in myj)
+                        foreach (CyraTra.ConcordOutboundFax.FaxJobId jid in jobIds)
                         {
                             JOBID = jid.JobId;
                         }
-                        strFaxAddMsg += "\r\n" + "Fax Sent Successfully with job ID : " + JOBID + " Estimated Time To Free Port: " + etfp;
+                        strFaxAddMsg += "\r\n" + "Fax Sent Successfully with job ID : " + JOBID + " Estimated Time To Free Port: " + timeToFreePort;
                     }
                     else
                     {
@@ -1267,7 +1266,7 @@ class ProcessFaxQue
                             strFaxAddMsg += "\r\n" + "MessageID - " + mid + "Already Exist.";
                             // A duplicate is removed from the service without downloading it
                             // again, so it stops coming back in the list.
-                            this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
+                            this.RemoveInboundItemsByIDFromConCord(mid.Split(','));
                             strFaxAddMsg += "\r\n-------------------------------------------------------------------------------------------------------------------------------------------";
                         }
                         else
@@ -1278,7 +1277,7 @@ class ProcessFaxQue
                             // Removal runs only once the fax is stored, so one whose download or
                             // write failed stays on the service for the next pass.
                             if (DB.GetData("select * from Rx_FaxReceived where MessageID=@p0", mid).Rows.Count > 0)
-                                this.RemoveInboudItemsByIDSampleFromConCord(mid.Split(','));
+                                this.RemoveInboundItemsByIDFromConCord(mid.Split(','));
                         }
                     }
                     catch { }
@@ -1410,7 +1409,7 @@ class ProcessFaxQue
     /// Removes the given items from the Concord inbound store and logs which ids succeeded. On
     /// overall failure it returns "", and the error text goes only to strFaxAddMsg.
     /// </summary>
-    public string RemoveInboudItemsByIDSampleFromConCord(string[] arrItem)
+    public string RemoveInboundItemsByIDFromConCord(string[] arrItem)
     {
         using (CyraTra.ConcordInboundFax.InboundWS proxy = new CyraTra.ConcordInboundFax.InboundWS())
         {
